@@ -16,7 +16,7 @@ namespace LormeDor.Front.Plugins.RalberelPayment
         {
             _device =device ;
             _device.GotNotify  += SetNotifyMessage;
-            PluginContext.Operations.AddButtonToPluginsMenu("Ralberel: Reconciliation", MakeReconciliation);
+            _subscriptions.Add(PluginContext.Operations.AddButtonToPluginsMenu("Ralberel: Reconciliation", MakeReconciliation));
         }
 
         private void SetNotifyMessage(string notify)
