@@ -22,10 +22,7 @@ public class ErrorPathTests
         using var rig = new Rig(standIn: false).Load();
 
         var pay = Task.Run(() => rig.Pay(Rig.NewOrder(5), 2m));
-        while ((string)rig.PinPad.ReadFrame().Element("CommandType") != "100")
-        {
-        }
-        rig.PinPad.Write(answer);
+        rig.Request("100", answer);
         if (reply == "wrong check byte")
         {
             var frame = new byte[] { PinPad.STX }.Concat(Encoding.UTF8.GetBytes(Declined("E000").ToString())).Append(PinPad.ETX).ToList();

@@ -58,14 +58,14 @@ public sealed class Rig : IDisposable
         return context;
     }
 
-    // Plays the pin pad: the driver's next request with this command, acknowledged.
-    public XElement Request(string command)
+    // Plays the pin pad: the driver's next request with this command, answered (by default acknowledged).
+    public XElement Request(string command, byte answer = PinPad.ACK)
     {
         XElement request;
         while ((string)(request = PinPad.ReadFrame())?.Element("CommandType") != command)
         {
         }
-        PinPad.Write(PinPad.ACK);
+        PinPad.Write(answer);
         return request;
     }
 
