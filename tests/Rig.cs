@@ -62,7 +62,7 @@ public sealed class Rig : IDisposable
     public XElement Request(string command, byte answer = PinPad.ACK)
     {
         XElement request;
-        while ((string)(request = PinPad.ReadFrame())?.Element("CommandType") != command)
+        while ((string)(request = PinPad.ReadFrame(60000))?.Element("CommandType") != command)
         {
         }
         PinPad.Write(answer);

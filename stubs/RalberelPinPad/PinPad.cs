@@ -58,9 +58,9 @@ public sealed class PinPad : IDisposable
     }
 
     // The next frame from the driver, or null when its check byte is wrong.
-    public XElement ReadFrame()
+    public XElement ReadFrame(int timeout = SerialPort.InfiniteTimeout)
     {
-        _port.ReadTimeout = SerialPort.InfiniteTimeout;
+        _port.ReadTimeout = timeout;
         while (_port.ReadByte() != STX)
         {
         }
@@ -81,30 +81,36 @@ public sealed class PinPad : IDisposable
         return request;
     }
 
-    // Sends a frame after a short pause and tells whether the driver acknowledged it.
+    // Sends a frame after a short pause, again when the driver does not acknowledge it, and tells whether it did.
     public bool Send(XElement reply)
     {
-        Thread.Sleep(150);
         var xml = reply.ToString(SaveOptions.DisableFormatting);
-        Console.WriteLine("sent " + xml);
         var frame = new List<byte> { STX };
         frame.AddRange(Encoding.UTF8.GetBytes(xml));
         frame.Add(ETX);
         frame.Add(CheckByte(frame));
-        Write(frame.ToArray());
-        _port.ReadTimeout = 5000;
-        try
+        for (var attempt = 0; attempt < 3; attempt++)
         {
-            int answer;
-            while ((answer = _port.ReadByte()) != ACK && answer != NAK)
+            Thread.Sleep(150);
+            Console.WriteLine("sent " + xml);
+            Write(frame.ToArray());
+            _port.ReadTimeout = 2000;
+            try
+            {
+                int answer;
+                while ((answer = _port.ReadByte()) != ACK && answer != NAK)
+                {
+                }
+                if (answer == ACK)
+                {
+                    return true;
+                }
+            }
+            catch (TimeoutException)
             {
             }
-            return answer == ACK;
         }
-        catch (TimeoutException)
-        {
-            return false;
-        }
+        return false;
     }
 
     public void Write(params byte[] bytes) => _port.Write(bytes, 0, bytes.Length);
