@@ -1,4 +1,4 @@
-using System.Text;
+using System.Diagnostics;
 using System.Xml.Linq;
 using RalberelPinPad;
 using Resto.Front.Api.Exceptions;
@@ -25,9 +25,8 @@ public class ErrorPathTests
         rig.Request("100", answer);
         if (reply == "wrong check byte")
         {
-            var frame = new byte[] { PinPad.STX }.Concat(Encoding.UTF8.GetBytes(Declined("E000").ToString())).Append(PinPad.ETX).ToList();
             Thread.Sleep(150);
-            rig.PinPad.Write([.. frame, (byte)(PinPad.CheckByte(frame) ^ 1)]);
+            rig.PinPad.Write(Rig.Frame(Declined("E000"), 1));
         }
         else if (reply != null)
         {
@@ -36,6 +35,34 @@ public class ErrorPathTests
 
         var failure = await Assert.ThrowsAsync<PaymentActionFailedException>(() => pay);
         Assert.Equal(message, failure.Message);
+    }
+
+    [Fact]
+    public async Task RefusedRequestsLeaveNoTimeOutToCutTheNextPaymentShort()
+    {
+        using var rig = new Rig(standIn: false).Load();
+        var clock = Stopwatch.StartNew();
+        var refused = Task.Run(() => rig.Pay(Rig.NewOrder(8), 2m));
+        rig.Request("100", PinPad.NAK);
+        await Assert.ThrowsAsync<PaymentActionFailedException>(() => refused);
+        refused = Task.Run(() => rig.Pay(Rig.NewOrder(9), 2m));
+        rig.Request("100");
+        Thread.Sleep(150);
+        rig.PinPad.Write(Rig.Frame(Declined("E000"), 1));
+        await Assert.ThrowsAsync<PaymentActionFailedException>(() => refused);
+
+        // The next payment outlasts the driver's 30 s time-out of both refusals, the pin pad showing a status on the way.
+        var pay = Task.Run(() => rig.Pay(Rig.NewOrder(10), 2m));
+        var frames = rig.PinPad.Answer(rig.Request("100")).ToList();
+        Thread.Sleep(TimeSpan.FromSeconds(20) - clock.Elapsed);
+        rig.PinPad.Send(frames[0]);
+        Thread.Sleep(TimeSpan.FromSeconds(33) - clock.Elapsed);
+        foreach (var frame in frames.Skip(1))
+        {
+            rig.PinPad.Send(frame);
+        }
+
+        Assert.Equal("000001", (await pay).RollbackData);
     }
 
     [Fact]
@@ -68,20 +95,35 @@ public class ErrorPathTests
         Assert.Equal(1, rig.Shutdowns);
     }
 
-    [Fact]
-    public async Task CallLastTransactionStatusAsksTheStatusThenPaysAgain()
+    // paid: the pin pad approved the purchase before it asked for the status.
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public async Task CallLastTransactionStatusAsksTheStatusThenPaysAgainUnlessPaid(bool paid)
     {
         using var rig = new Rig(standIn: false).Load();
 
         var pay = Task.Run(() => rig.Pay(Rig.NewOrder(7), 2m));
-        rig.Request("100");
+        var purchase = rig.Request("100");
+        if (paid)
+        {
+            rig.PinPad.Answer(purchase);
+        }
         rig.PinPad.Send(Declined("E067"));
         rig.PinPad.Send(rig.PinPad.Answer(rig.Request("106")).Single());
-        foreach (var frame in rig.PinPad.Answer(rig.Request("100")))
+        if (!paid)
         {
-            rig.PinPad.Send(frame);
+            foreach (var frame in rig.PinPad.Answer(rig.Request("100")))
+            {
+                rig.PinPad.Send(frame);
+            }
         }
 
-        Assert.Equal("000001", (await pay).RollbackData);
+        var context = await pay;
+        Assert.Equal(paid ? 1 : 2, rig.PinPad.Received.Count(r => (string)r.Element("CommandType") == "100"));
+        if (!paid)
+        {
+            Assert.Equal("000001", context.RollbackData);
+        }
     }
 }

@@ -31,6 +31,7 @@ public class JobTests
         Assert.Equal("000001", context.RollbackData);
         Assert.Equal(("VISA", "476173******0119"), (context.ReportCardType, context.ReportCardNumber));
         Assert.Contains("\"InvoceNumber\":\"000001\"", context.CustomData);
+        Assert.Contains("\"RawEmvData\":\"<AID>A0000000031010</AID><AC>", context.CustomData);
         Assert.Equal(2, rig.Operations.PrintedDocuments.Count);
         Assert.Contains(rig.Operations.PrintedDocuments[0], line => line.StartsWith("AMOUNT AED") && line.EndsWith(" 12.5"));
         Assert.Contains("AID              : A0000000031010", rig.Operations.PrintedDocuments[0]);
@@ -105,10 +106,18 @@ public class JobTests
     [Fact]
     public void DriverTestsTheConnection()
     {
-        using var rig = new Rig();
-        using var device = new RalberelDevice(Rig.EcrPort, 115200, 30, 100, 1);
+        using var rig = new Rig(standIn: false);
+        using var device = new RalberelDevice(Rig.EcrPort, 115200, 30, 1500, 3);
+        // The pin pad shows a status after the port opens and before the driver's first request.
+        new Thread(() =>
+        {
+            Thread.Sleep(700);
+            rig.PinPad.Write(Rig.Frame(new XElement("EFTData", new XElement("CommandType", "001"))));
+            rig.PinPad.Run();
+        }) { IsBackground = true }.Start();
 
         Assert.True(device.Initialize());
+        Assert.Equal("", device.LastTransactionStatus(""));
         Assert.True(device.TestConnection());
     }
 }

@@ -124,7 +124,7 @@ namespace LormeDor.Devices.Ralberel
                     var emvData = "";
                     foreach (var x in e.Elements())
                     {
-                        emvData += string.Format("{0}{1}{2}", x, x.Value, x);
+                        emvData += string.Format("<{0}>{1}</{0}>", x.Name, x.Value);
                     }
 
                     response.Add(e.Name.ToString(), emvData);

@@ -215,11 +215,11 @@ namespace LormeDor.Devices.Ralberel
             var packet = Helper.ConstructPacket(request);
             GotLog?.Invoke("packet: " + BitConverter.ToString(packet.ToArray()).Replace("-", " ").ToLower());
 
-            _serial.Write(packet, 0, packet.Length);
-            _waitingForACK = true;
-
             _timer = new Timer(OnTimer);
             _timer.Change(_firstResponseTimeoutPerSecond, Timeout.Infinite);
+
+            _serial.Write(packet, 0, packet.Length);
+            _waitingForACK = true;
 
             try
             {
@@ -256,11 +256,11 @@ namespace LormeDor.Devices.Ralberel
             var packet = Helper.ConstructPacket(request);
             GotLog?.Invoke("packet: " + BitConverter.ToString(packet.ToArray()).Replace("-", " ").ToLower());
 
-            _serial.Write(packet, 0, packet.Length);
-            _waitingForACK = true;
-
             _timer = new Timer(OnTimer);
             _timer.Change(_firstResponseTimeoutPerSecond, Timeout.Infinite);
+
+            _serial.Write(packet, 0, packet.Length);
+            _waitingForACK = true;
 
             try
             {
@@ -303,11 +303,11 @@ namespace LormeDor.Devices.Ralberel
             var packet = Helper.ConstructPacket(request);
             GotLog?.Invoke("packet: " + BitConverter.ToString(packet.ToArray()).Replace("-", " ").ToLower());
 
-            _serial.Write(packet, 0, packet.Length);
-            _waitingForACK = true;
-
             _timer = new Timer(OnTimer);
             _timer.Change(_firstResponseTimeoutPerSecond, Timeout.Infinite);
+
+            _serial.Write(packet, 0, packet.Length);
+            _waitingForACK = true;
             _isFirstPaymentRequest = true;
 
             try
@@ -351,11 +351,11 @@ namespace LormeDor.Devices.Ralberel
             var packet = Helper.ConstructPacket(request);
             GotLog?.Invoke("packet: " + BitConverter.ToString(packet.ToArray()).Replace("-", " ").ToLower());
 
-            _serial.Write(packet, 0, packet.Length);
-            _waitingForACK = true;
-
             _timer = new Timer(OnTimer);
             _timer.Change(_firstResponseTimeoutPerSecond, Timeout.Infinite);
+
+            _serial.Write(packet, 0, packet.Length);
+            _waitingForACK = true;
             _isFirstPaymentRequest = true;
 
             try
@@ -393,11 +393,11 @@ namespace LormeDor.Devices.Ralberel
             var packet = Helper.ConstructPacket(request);
             GotLog?.Invoke("packet: " + BitConverter.ToString(packet.ToArray()).Replace("-", " ").ToLower());
 
-            _serial.Write(packet, 0, packet.Length);
-            _waitingForACK = true;
-
             _timer = new Timer(OnTimer);
             _timer.Change(_firstResponseTimeoutPerSecond, Timeout.Infinite);
+
+            _serial.Write(packet, 0, packet.Length);
+            _waitingForACK = true;
             try
             {
                 return (bool)_currentOperationTask.Task.Result;
@@ -414,7 +414,7 @@ namespace LormeDor.Devices.Ralberel
             if (_currentOperation == DeviceOperation.Idle)
             {
                 _serial.ReadExisting();
-                _timer.Dispose();
+                _timer?.Dispose();
                 GotLog?.Invoke("TimeOut after operationa[Idle1]");
                 Thread.Sleep(_timeoutBetweenOperations);
             }
@@ -453,6 +453,7 @@ namespace LormeDor.Devices.Ralberel
                             else if (nextByte == NAK)
                             {
                                 _serial.DiscardInBuffer();
+                                _timer.Dispose();
                                 _currentOperationTask.TrySetException(new DeviceException($"Got NAK"));
                                 _waitingForACK = false;
                                 _currentOperation = DeviceOperation.Idle;
@@ -561,7 +562,7 @@ namespace LormeDor.Devices.Ralberel
                     if (content.Count() == 2 && content.ContainsKey("CommandType") && content.ContainsValue("106") && content.ContainsValue("E000"))
                     {
                         _currentOperation = DeviceOperation.Idle;
-                        _currentOperationTask.TrySetResult(true);
+                        _currentOperationTask.TrySetResult(string.Empty);
                         GotLog?.Invoke("Is command 106 and no error");
                         return;
                     }
@@ -760,6 +761,7 @@ namespace LormeDor.Devices.Ralberel
                 GotLog?.Invoke(ex.Message);
                 GotLog?.Invoke(ex.Source);
                 GotLog?.Invoke(ex.StackTrace);
+                _timer?.Dispose();
                 _currentOperation = DeviceOperation.Idle;
                 _currentOperationTask.TrySetException(ex);
             }

@@ -209,7 +209,8 @@ namespace LormeDor.Front.Plugins.RalberelPayment
                         catch (PaymentException sysEx) when (sysEx.Message.Contains("Call last transaction status"))
                         {
                             Thread.Sleep(1000);
-                            CheckLastTransaction(order, viewManager, string.Empty);
+                            if (CheckLastTransaction(order, viewManager, convertedOperationsGuid))
+                                return;
                             Thread.Sleep(1000);
                             PluginContext.Log.Info($"Try to re-pay Order: {order.Number} id: {order.Id}...");
                             Pay(sum, order, paymentItem, transactionId, pointOfSale, cashier, operationService, printer, viewManager, context);
