@@ -25,8 +25,10 @@ public class ErrorPathTests
         rig.Request("100", answer);
         if (reply == "wrong check byte")
         {
+            var frame = PinPad.Frame(Declined("E000"));
+            frame[^1] ^= 1;
             Thread.Sleep(150);
-            rig.PinPad.Write(Rig.Frame(Declined("E000"), 1));
+            rig.PinPad.Write(frame);
         }
         else if (reply != null)
         {
@@ -47,8 +49,10 @@ public class ErrorPathTests
         await Assert.ThrowsAsync<PaymentActionFailedException>(() => refused);
         refused = Task.Run(() => rig.Pay(Rig.NewOrder(9), 2m));
         rig.Request("100");
+        var wrong = PinPad.Frame(Declined("E000"));
+        wrong[^1] ^= 1;
         Thread.Sleep(150);
-        rig.PinPad.Write(Rig.Frame(Declined("E000"), 1));
+        rig.PinPad.Write(wrong);
         await Assert.ThrowsAsync<PaymentActionFailedException>(() => refused);
 
         // The next payment outlasts the driver's 30 s time-out of both refusals, the pin pad showing a status on the way.

@@ -112,7 +112,7 @@ public class JobTests
         new Thread(() =>
         {
             Thread.Sleep(700);
-            rig.PinPad.Write(Rig.Frame(new XElement("EFTData", new XElement("CommandType", "001"))));
+            rig.PinPad.Write(PinPad.Frame(new XElement("EFTData", new XElement("CommandType", "001"))));
             rig.PinPad.Run();
         }) { IsBackground = true }.Start();
 

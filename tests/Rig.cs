@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using System.Text;
 using System.Xml.Linq;
 using LormeDor.Front.Plugins.RalberelPayment;
 using RalberelPinPad;
@@ -68,13 +67,6 @@ public sealed class Rig : IDisposable
         }
         PinPad.Write(answer);
         return request;
-    }
-
-    // A frame as the pin pad sends it; flip changes its check byte.
-    public static byte[] Frame(XElement reply, byte flip = 0)
-    {
-        var frame = new byte[] { PinPad.STX }.Concat(Encoding.UTF8.GetBytes(reply.ToString(SaveOptions.DisableFormatting))).Append(PinPad.ETX).ToList();
-        return [.. frame, (byte)(PinPad.CheckByte(frame) ^ flip)];
     }
 
     public static HostOrder NewOrder(int number) => new HostOrder { Id = Guid.NewGuid(), Number = number };

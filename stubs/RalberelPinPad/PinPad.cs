@@ -85,15 +85,12 @@ public sealed class PinPad : IDisposable
     public bool Send(XElement reply)
     {
         var xml = reply.ToString(SaveOptions.DisableFormatting);
-        var frame = new List<byte> { STX };
-        frame.AddRange(Encoding.UTF8.GetBytes(xml));
-        frame.Add(ETX);
-        frame.Add(CheckByte(frame));
+        var frame = Frame(reply);
         for (var attempt = 0; attempt < 3; attempt++)
         {
             Thread.Sleep(150);
             Console.WriteLine("sent " + xml);
-            Write(frame.ToArray());
+            Write(frame);
             _port.ReadTimeout = 2000;
             try
             {
@@ -111,6 +108,15 @@ public sealed class PinPad : IDisposable
             }
         }
         return false;
+    }
+
+    public static byte[] Frame(XElement reply)
+    {
+        var frame = new List<byte> { STX };
+        frame.AddRange(Encoding.UTF8.GetBytes(reply.ToString(SaveOptions.DisableFormatting)));
+        frame.Add(ETX);
+        frame.Add(CheckByte(frame));
+        return frame.ToArray();
     }
 
     public void Write(params byte[] bytes) => _port.Write(bytes, 0, bytes.Length);
