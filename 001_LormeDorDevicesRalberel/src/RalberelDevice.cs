@@ -320,7 +320,7 @@ namespace LormeDor.Devices.Ralberel
                 throw ae.InnerExceptions.First();
             }
         }
-        public bool MakePaymentReturn(decimal amount, string rrn)
+        public bool MakePaymentReturn(decimal amount, string invoiceNumber)
         {
             Thread.Sleep(_timeoutBetweenOperations);
             _data = new byte[] { };
@@ -346,7 +346,7 @@ namespace LormeDor.Devices.Ralberel
             _currentOperation = DeviceOperation.ReturnPayment;
             _currentOperationNumber = Guid.NewGuid().ToString().Substring(0, 7) + DateTime.Now.ToString("yyyyMMddHHmm");
 
-            var request = Helper.CreateVoidCommandXml(_commandVoid, amountAsString, _currentOperationNumber, rrn);
+            var request = Helper.CreateVoidCommandXml(_commandVoid, amountAsString, _currentOperationNumber, invoiceNumber);
             GotLog?.Invoke("request: " + request);
             var packet = Helper.ConstructPacket(request);
             GotLog?.Invoke("packet: " + BitConverter.ToString(packet.ToArray()).Replace("-", " ").ToLower());

@@ -37,11 +37,11 @@ namespace LormeDor.Front.Plugins.RalberelPayment
         public void EmergencyCancelPayment(decimal sum, Guid? orderId, Guid paymentTypeId, Guid transactionId, IPointOfSale pointOfSale, IUser cashier, IReceiptPrinter printer, 
             IViewManager viewManager, IPaymentDataContext context)
         {
-            var MREF = context.GetRollbackData();
+            var invoiceNumber = context.GetRollbackData();
             bool result = false;
             try
             {
-                result = _device.MakePaymentReturn(sum, MREF);
+                result = _device.MakePaymentReturn(sum, invoiceNumber);
             }
             catch (PaymentException exc)
             {
@@ -52,7 +52,7 @@ namespace LormeDor.Front.Plugins.RalberelPayment
                 _device.Initialize();
                 try
                 {
-                    result = _device.MakePaymentReturn(sum, MREF);
+                    result = _device.MakePaymentReturn(sum, invoiceNumber);
                 }
                 catch (PaymentException exc)
                 {
@@ -68,11 +68,11 @@ namespace LormeDor.Front.Plugins.RalberelPayment
         public void ReturnPayment(decimal sum, Guid? orderId, Guid paymentTypeId, Guid transactionId, IPointOfSale pointOfSale, IUser cashier, IReceiptPrinter printer, 
             IViewManager viewManager, IPaymentDataContext context)
         {
-            var MREF = context.GetRollbackData();
+            var invoiceNumber = context.GetRollbackData();
             bool result = false;
             try
             {
-                result = _device.MakePaymentReturn(sum, MREF);
+                result = _device.MakePaymentReturn(sum, invoiceNumber);
             }
             catch (PaymentException exc)
             {
@@ -83,7 +83,7 @@ namespace LormeDor.Front.Plugins.RalberelPayment
                 _device.Initialize();
                 try
                 {
-                    result = _device.MakePaymentReturn(sum, MREF);
+                    result = _device.MakePaymentReturn(sum, invoiceNumber);
                 }
                 catch (PaymentException exc)
                 {
