@@ -181,9 +181,9 @@ namespace LormeDor.Front.Plugins.RalberelPayment
                     if (result)
                         return;
                 }
-                string paintInfo = string.Empty;
+                string paymentInfoJson = string.Empty;
                 RalberelPaymentInfo paymentInfo = null;
-                var convertedOperationsGuid = order.Number + DateTime.Now.ToString("yyyyMMddHHmm");
+                var operationNumber = order.Number + DateTime.Now.ToString("yyyyMMddHHmm");
                 int attempt = 0;
                 while (true)
                 {
@@ -199,8 +199,8 @@ namespace LormeDor.Front.Plugins.RalberelPayment
                         attempt++;
                         try
                         {
-                            paintInfo = _device.MakePayment(sum, convertedOperationsGuid);
-                            paymentInfo = JsonConvert.DeserializeObject<RalberelPaymentInfo>(paintInfo);
+                            paymentInfoJson = _device.MakePayment(sum, operationNumber);
+                            paymentInfo = JsonConvert.DeserializeObject<RalberelPaymentInfo>(paymentInfoJson);
                             if (InvalidOrderCache.Items.Contains(order.Id))
                             {
                                 InvalidOrderCache.Items.Remove(order.Id);
@@ -209,7 +209,7 @@ namespace LormeDor.Front.Plugins.RalberelPayment
                         catch (PaymentException sysEx) when (sysEx.Message.Contains("Call last transaction status"))
                         {
                             Thread.Sleep(1000);
-                            if (CheckLastTransaction(order, viewManager, convertedOperationsGuid))
+                            if (CheckLastTransaction(order, viewManager, operationNumber))
                                 return;
                             Thread.Sleep(1000);
                             PluginContext.Log.Info($"Try to re-pay Order: {order.Number} id: {order.Id}...");
@@ -218,8 +218,8 @@ namespace LormeDor.Front.Plugins.RalberelPayment
                         }
                         catch (DeviceTimeOutException ex)
                         {
-                            PluginContext.Log.Error($"Got {nameof(DeviceTimeOutException)} order: {order.Number} id: {order.Id} mref: {convertedOperationsGuid} was added in bad orders cache");
-                            InvalidOrderCache.Items.AddOrUpdate(order.Id, convertedOperationsGuid);
+                            PluginContext.Log.Error($"Got {nameof(DeviceTimeOutException)} order: {order.Number} id: {order.Id} mref: {operationNumber} was added in bad orders cache");
+                            InvalidOrderCache.Items.AddOrUpdate(order.Id, operationNumber);
                             throw new PaymentActionFailedException(ex.Message);
                         }
                         catch (UninitializedException)
@@ -227,8 +227,8 @@ namespace LormeDor.Front.Plugins.RalberelPayment
                             _device.Initialize();
                             try
                             {
-                                paintInfo = _device.MakePayment(sum, convertedOperationsGuid);
-                                paymentInfo = JsonConvert.DeserializeObject<RalberelPaymentInfo>(paintInfo);
+                                paymentInfoJson = _device.MakePayment(sum, operationNumber);
+                                paymentInfo = JsonConvert.DeserializeObject<RalberelPaymentInfo>(paymentInfoJson);
                             }
                             catch (PaymentException exc)
                             {
@@ -243,17 +243,17 @@ namespace LormeDor.Front.Plugins.RalberelPayment
                     else
                     {
                         PluginContext.Log.Error("There were 3 attempts to pay for the order, which were unsuccessful.");
-                        PluginContext.Log.Error($" convertedOperationsGuid: {convertedOperationsGuid}, paymentInfo.MREFValue: {paymentInfo.MREFValue}, Order Sum: {sum}");
+                        PluginContext.Log.Error($" operationNumber: {operationNumber}, paymentInfo.MREFValue: {paymentInfo.MREFValue}, Order Sum: {sum}");
                         PluginContext.Operations.AddErrorMessage("Please restart POS to restore Ralberel Plugin to work.", "Ralberel Plugin");
                         PluginContext.Shutdown();
                         throw new PaymentActionFailedException("There were 3 attempts to pay for the order, which were unsuccessful.");
                     }
-                    if (!(convertedOperationsGuid != paymentInfo.MREFValue))
+                    if (!(operationNumber != paymentInfo.MREFValue))
                         break;
                 }
                 if (paymentInfo != null)
                 {
-                    context.SetCustomData(paintInfo);
+                    context.SetCustomData(paymentInfoJson);
                     context.SetRollbackData(paymentInfo.InvoceNumber);
                     context.SetInfoForReports(paymentInfo.CardScheme ?? "", paymentInfo.MaskedCardNumber ?? "");
                     PluginContext.Log.Info("Card number: " + paymentInfo.MaskedCardNumber);
