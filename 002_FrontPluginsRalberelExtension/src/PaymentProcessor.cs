@@ -174,11 +174,9 @@ namespace LormeDor.Front.Plugins.RalberelPayment
         {
             try
             {
-                bool result;
                 if (InvalidOrderCache.Items.TryGetById(order.Id, out string mref))
                 {
-                    result = CheckLastTransaction(order, viewManager, mref);
-                    if (result)
+                    if (CheckLastTransaction(order, viewManager, mref))
                         return;
                 }
                 string paymentInfoJson = string.Empty;
@@ -248,7 +246,7 @@ namespace LormeDor.Front.Plugins.RalberelPayment
                         PluginContext.Shutdown();
                         throw new PaymentActionFailedException("There were 3 attempts to pay for the order, which were unsuccessful.");
                     }
-                    if (!(operationNumber != paymentInfo.MREFValue))
+                    if (operationNumber == paymentInfo.MREFValue)
                         break;
                 }
                 if (paymentInfo != null)
