@@ -213,7 +213,7 @@ namespace LormeDor.Devices.Ralberel
             GotLog?.Invoke("request: " + request);
 
             var packet = Helper.ConstructPacket(request);
-            GotLog?.Invoke("packet: " + BitConverter.ToString(packet.ToArray()).Replace("-", " ").ToLower());
+            GotLog?.Invoke("packet: " + BitConverter.ToString(packet).Replace("-", " ").ToLower());
 
             _timer = new Timer(OnTimer);
             _timer.Change(_firstResponseTimeoutPerSecond, Timeout.Infinite);
@@ -254,7 +254,7 @@ namespace LormeDor.Devices.Ralberel
             GotLog?.Invoke("request: " + request);
 
             var packet = Helper.ConstructPacket(request);
-            GotLog?.Invoke("packet: " + BitConverter.ToString(packet.ToArray()).Replace("-", " ").ToLower());
+            GotLog?.Invoke("packet: " + BitConverter.ToString(packet).Replace("-", " ").ToLower());
 
             _timer = new Timer(OnTimer);
             _timer.Change(_firstResponseTimeoutPerSecond, Timeout.Infinite);
@@ -301,7 +301,7 @@ namespace LormeDor.Devices.Ralberel
             var request = Helper.CreateTransactionCommandXml(_commandPurchase, amountAsString, _currentOperationNumber);
             GotLog?.Invoke("request: " + request);
             var packet = Helper.ConstructPacket(request);
-            GotLog?.Invoke("packet: " + BitConverter.ToString(packet.ToArray()).Replace("-", " ").ToLower());
+            GotLog?.Invoke("packet: " + BitConverter.ToString(packet).Replace("-", " ").ToLower());
 
             _timer = new Timer(OnTimer);
             _timer.Change(_firstResponseTimeoutPerSecond, Timeout.Infinite);
@@ -349,7 +349,7 @@ namespace LormeDor.Devices.Ralberel
             var request = Helper.CreateVoidCommandXml(_commandVoid, amountAsString, _currentOperationNumber, invoiceNumber);
             GotLog?.Invoke("request: " + request);
             var packet = Helper.ConstructPacket(request);
-            GotLog?.Invoke("packet: " + BitConverter.ToString(packet.ToArray()).Replace("-", " ").ToLower());
+            GotLog?.Invoke("packet: " + BitConverter.ToString(packet).Replace("-", " ").ToLower());
 
             _timer = new Timer(OnTimer);
             _timer.Change(_firstResponseTimeoutPerSecond, Timeout.Infinite);
@@ -391,7 +391,7 @@ namespace LormeDor.Devices.Ralberel
             var request = Helper.CreateCommandXml(_commandReconciliation);
             GotLog?.Invoke("request: " + request);
             var packet = Helper.ConstructPacket(request);
-            GotLog?.Invoke("packet: " + BitConverter.ToString(packet.ToArray()).Replace("-", " ").ToLower());
+            GotLog?.Invoke("packet: " + BitConverter.ToString(packet).Replace("-", " ").ToLower());
 
             _timer = new Timer(OnTimer);
             _timer.Change(_firstResponseTimeoutPerSecond, Timeout.Infinite);
@@ -559,7 +559,7 @@ namespace LormeDor.Devices.Ralberel
                     // All data received, stop the timer
                     _timer.Dispose();
 
-                    if (content.Count() == 2 && content.ContainsKey("CommandType") && content.ContainsValue("106") && content.ContainsValue("E000"))
+                    if (content.Count() == 2 && content.ContainsKey("CommandType") && content.ContainsValue(_commandLastTransactionStatus) && content.ContainsValue(_noErrorCode))
                     {
                         _currentOperation = DeviceOperation.Idle;
                         _currentOperationTask.TrySetResult(string.Empty);
