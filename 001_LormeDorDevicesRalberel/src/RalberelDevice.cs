@@ -36,7 +36,7 @@ namespace LormeDor.Devices.Ralberel
         private bool _waitingMoreData = false;
         private readonly int _timeout;
         private readonly int _timeoutBetweenOperations;
-        private readonly int _firstResponseTimeoutPerSecond;
+        private readonly int _firstResponseTimeout;
 
         private static bool _isFirstPaymentRequest = false;
         private string _currentOperationNumber = "";
@@ -136,7 +136,7 @@ namespace LormeDor.Devices.Ralberel
         public RalberelDevice(string port, int baudRate, int timeout, int timeoutBetweenOperations, int firstResponseTimeoutPerSecond)
         {
             _serial = new SerialPort(port, baudRate, Parity.None, 8, StopBits.One);
-            _firstResponseTimeoutPerSecond = firstResponseTimeoutPerSecond * 1000;
+            _firstResponseTimeout = firstResponseTimeoutPerSecond * 1000;
             _timeout = (timeout < 30 ? 30 : timeout) * 1000;
             _timeoutBetweenOperations = timeoutBetweenOperations < 100 ? 100 : timeoutBetweenOperations;
         }
@@ -216,7 +216,7 @@ namespace LormeDor.Devices.Ralberel
             GotLog?.Invoke("packet: " + BitConverter.ToString(packet).Replace("-", " ").ToLower());
 
             _timer = new Timer(OnTimer);
-            _timer.Change(_firstResponseTimeoutPerSecond, Timeout.Infinite);
+            _timer.Change(_firstResponseTimeout, Timeout.Infinite);
 
             _serial.Write(packet, 0, packet.Length);
             _waitingForACK = true;
@@ -257,7 +257,7 @@ namespace LormeDor.Devices.Ralberel
             GotLog?.Invoke("packet: " + BitConverter.ToString(packet).Replace("-", " ").ToLower());
 
             _timer = new Timer(OnTimer);
-            _timer.Change(_firstResponseTimeoutPerSecond, Timeout.Infinite);
+            _timer.Change(_firstResponseTimeout, Timeout.Infinite);
 
             _serial.Write(packet, 0, packet.Length);
             _waitingForACK = true;
@@ -304,7 +304,7 @@ namespace LormeDor.Devices.Ralberel
             GotLog?.Invoke("packet: " + BitConverter.ToString(packet).Replace("-", " ").ToLower());
 
             _timer = new Timer(OnTimer);
-            _timer.Change(_firstResponseTimeoutPerSecond, Timeout.Infinite);
+            _timer.Change(_firstResponseTimeout, Timeout.Infinite);
 
             _serial.Write(packet, 0, packet.Length);
             _waitingForACK = true;
@@ -352,7 +352,7 @@ namespace LormeDor.Devices.Ralberel
             GotLog?.Invoke("packet: " + BitConverter.ToString(packet).Replace("-", " ").ToLower());
 
             _timer = new Timer(OnTimer);
-            _timer.Change(_firstResponseTimeoutPerSecond, Timeout.Infinite);
+            _timer.Change(_firstResponseTimeout, Timeout.Infinite);
 
             _serial.Write(packet, 0, packet.Length);
             _waitingForACK = true;
@@ -394,7 +394,7 @@ namespace LormeDor.Devices.Ralberel
             GotLog?.Invoke("packet: " + BitConverter.ToString(packet).Replace("-", " ").ToLower());
 
             _timer = new Timer(OnTimer);
-            _timer.Change(_firstResponseTimeoutPerSecond, Timeout.Infinite);
+            _timer.Change(_firstResponseTimeout, Timeout.Infinite);
 
             _serial.Write(packet, 0, packet.Length);
             _waitingForACK = true;
